@@ -1,0 +1,72 @@
+using System.Collections;
+using CatChecker.Library;
+using CatChecker.ServicesLibrary;
+using Microsoft.Win32;
+using Xunit;
+
+// the tests share the registry, the stand-in hosts and the WMI stand-in's memory
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace CatChecker.ServicesLibrary.Tests
+{
+    public class LocalRegistryTests
+    {
+        internal const string environmentKey = @"SYSTEM\CurrentControlSet\Control\Session Manager\Environment";
+
+        [Fact]
+        public void isClientVersionKnownTakesOnlyKnownLowerCaseVersions()
+        {
+            Assert.True(ACClientVersionService.isClientVersionKnown("acb3_c"));
+            Assert.False(ACClientVersionService.isClientVersionKnown("ACB3_C"));
+            Assert.False(ACClientVersionService.isClientVersionKnown("acb31_c"));
+        }
+
+        [Fact]
+        public void checkedHostsRoundTripWithoutBlankEntries()
+        {
+            try
+            {
+                Assert.True(RegistryService.setCheckedHostsList(new ArrayList { "PC0001C01", "PC0002C01" }));
+                Assert.Equal(new ArrayList { "PC0001C01", "PC0002C01" }, RegistryService.getCheckedHostsList());
+
+                RegistryService.setCheckedHostsList(new ArrayList { "a", "", "b", "" });
+                Assert.Equal(new ArrayList { "a", "b" }, RegistryService.getCheckedHostsList());
+            }
+            finally
+            {
+                Registry.CurrentUser.DeleteSubKeyTree(RegistryService.registryBase, false);
+            }
+        }
+
+        [Fact]
+        public void getEnvReplacedStringUsesTheMachineEnvironment()
+        {
+            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(environmentKey))
+            {
+                key.SetValue("CATCHECKER_TOOLS", @"C:\Tools");
+            }
+            try
+            {
+                Assert.Equal(@"C:\Tools\bin;", RegistryService.getEnvReplacedString(@"%catchecker_tools%\bin;%CATCHECKER_UNKNOWN%"));
+            }
+            finally
+            {
+                using (RegistryKey key = Registry.LocalMachine.OpenSubKey(environmentKey, true))
+                {
+                    key.DeleteValue("CATCHECKER_TOOLS");
+                }
+            }
+        }
+
+        [Fact]
+        public void getLoginItemSplitsTheDomainOrTakesTheCurrentUser()
+        {
+            LoginItem item = new ImpersonationService().getLoginItem(@"EXAMPLE\mmuster", "geheim");
+            Assert.Equal("EXAMPLE", item.domain);
+            Assert.Equal("mmuster", item.user);
+            Assert.Equal("geheim", item.pass);
+
+            Assert.Equal(System.Environment.UserName, new ImpersonationService().getLoginItem("mmuster").user);
+        }
+    }
+}
