@@ -394,9 +394,9 @@ namespace CatChecker.ServicesLibrary
                     objWMIobject = new ManagementObjectSearcher(m_wmiScope, objWMIquery);
                     foreach (ManagementObject objMachine in objWMIobject.Get())
                     {
-                        // DateTime.Parse is applied to the raw InstallDate string and the result
-                        // is formatted in the current culture.
-                        sResult = DateTime.Parse(objMachine["InstallDate"].ToString()).ToString();
+                        // The raw WMI datetime is converted by Functions.WMIDateStringToDate and
+                        // the result is formatted in the current culture.
+                        sResult = Functions.WMIDateStringToDate(objMachine["InstallDate"].ToString()).ToString();
                         break;
                     }
                 }
