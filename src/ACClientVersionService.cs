@@ -83,13 +83,13 @@ namespace CatChecker.ServicesLibrary
                     if (s_ESVER.Contains("AC-B"))
                     {
                         // For example "Version: AC-B3.1" becomes "acb3.1", and then Substring up
-                        // to one character past the dot gives "acb3." and the dot is dropped,
-                        // giving "acb3". With no dot, IndexOf returns -1 and the length is 1,
-                        // giving "a".
+                        // to and including the dot gives "acb3." and the dot is dropped,
+                        // giving "acb3". With no dot, IndexOf returns -1 and the length is 0,
+                        // giving "".
                         s_version = s_ESVER;
                         s_version = s_version.Replace("-", "");
                         s_version = s_version.Replace("Version: ", "").ToLower();
-                        s_version = s_version.Substring(0, s_version.IndexOf(".") + 2).Replace(".", "");
+                        s_version = s_version.Substring(0, s_version.IndexOf(".") + 1).Replace(".", "");
                     }
                     else if (s_ESVER.Contains("AC2-64"))
                     {

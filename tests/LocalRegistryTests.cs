@@ -11,7 +11,8 @@ namespace CatChecker.ServicesLibrary.Tests
 {
     public class LocalRegistryTests
     {
-        internal const string environmentKey = @"SYSTEM\CurrentControlSet\Control\Session Manager\Environment";
+        // the path as the library opens it: under Mono another spelling of it would be another cached key
+        internal const string environmentKey = @"SYSTEM\CurrentControlSet\Control\Session Manager\Environment\";
 
         [Fact]
         public void isClientVersionKnownTakesOnlyKnownLowerCaseVersions()
