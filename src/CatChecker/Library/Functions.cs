@@ -20,14 +20,10 @@ namespace CatChecker.Library
         }//end method arrayContains
 
         /// <summary>
-        /// liefert den Hostnamen ohne Domäne, e.g. "pc01.corp.local" gives "pc01". IP addresses stay as they are.
+        /// liefert den Hostnamen ohne Domäne, e.g. "pc01.corp.local" gives "pc01"
         /// </summary>
         public static string getDomainlessHost(string hostName)
         {
-            if (String.IsNullOrEmpty(hostName) || isIPAddress(hostName))
-            {
-                return hostName;
-            }
             return hostName.Split('.')[0];
         }//end method getDomainlessHost
 
