@@ -14,6 +14,19 @@ namespace CatChecker.ServicesLibrary.Tests
         // the path as the library opens it: under Mono another spelling of it would be another cached key
         internal const string environmentKey = @"SYSTEM\CurrentControlSet\Control\Session Manager\Environment\";
 
+        /// <summary>writes the values and closes the key, which Mono needs before the library reads it</summary>
+        internal static void setValues(string keyPath, params object[] namesAndValues)
+        {
+            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(keyPath))
+            {
+                for (int i = 0; i < namesAndValues.Length; i += 2)
+                {
+                    if (namesAndValues[i + 1] == null) key.DeleteValue((string)namesAndValues[i], false);
+                    else key.SetValue((string)namesAndValues[i], namesAndValues[i + 1]);
+                }
+            }
+        }
+
         [Fact]
         public void isClientVersionKnownTakesOnlyKnownLowerCaseVersions()
         {
@@ -42,20 +55,14 @@ namespace CatChecker.ServicesLibrary.Tests
         [Fact]
         public void getEnvReplacedStringUsesTheMachineEnvironment()
         {
-            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(environmentKey))
-            {
-                key.SetValue("CATCHECKER_TOOLS", @"C:\Tools");
-            }
+            setValues(environmentKey, "CATCHECKER_TOOLS", @"C:\Tools");
             try
             {
                 Assert.Equal(@"C:\Tools\bin;", RegistryService.getEnvReplacedString(@"%catchecker_tools%\bin;%CATCHECKER_UNKNOWN%"));
             }
             finally
             {
-                using (RegistryKey key = Registry.LocalMachine.OpenSubKey(environmentKey, true))
-                {
-                    key.DeleteValue("CATCHECKER_TOOLS");
-                }
+                setValues(environmentKey, "CATCHECKER_TOOLS", null);
             }
         }
 

@@ -23,22 +23,9 @@ namespace CatChecker.ServicesLibrary.Tests
             RemoteRegistry.redirectToLocalRegistry();
         }
 
-        /// <summary>writes the values and closes the key, which Mono needs before the library reads it</summary>
-        private static void setValues(string keyPath, params object[] namesAndValues)
-        {
-            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(keyPath))
-            {
-                for (int i = 0; i < namesAndValues.Length; i += 2)
-                {
-                    if (namesAndValues[i + 1] == null) key.DeleteValue((string)namesAndValues[i], false);
-                    else key.SetValue((string)namesAndValues[i], namesAndValues[i + 1]);
-                }
-            }
-        }
-
         private static string versionFor(string asapVer, string architecture, string pcType)
         {
-            setValues(LocalRegistryTests.environmentKey, "ASAPVER", asapVer, "PROCESSOR_ARCHITECTURE", architecture, "PCType", pcType);
+            LocalRegistryTests.setValues(LocalRegistryTests.environmentKey, "ASAPVER", asapVer, "PROCESSOR_ARCHITECTURE", architecture, "PCType", pcType);
             return ACClientVersionService.getVersion("PC0001C01");
         }
 
@@ -56,7 +43,7 @@ namespace CatChecker.ServicesLibrary.Tests
             }
             finally
             {
-                setValues(LocalRegistryTests.environmentKey, "ASAPVER", null, "PROCESSOR_ARCHITECTURE", null, "PCType", null);
+                LocalRegistryTests.setValues(LocalRegistryTests.environmentKey, "ASAPVER", null, "PROCESSOR_ARCHITECTURE", null, "PCType", null);
             }
         }
 
@@ -64,11 +51,11 @@ namespace CatChecker.ServicesLibrary.Tests
         public void getLoggedOnUsersFromComputerClassifiesTheProfiles()
         {
             string[] profiles = { "S-1-5-18", userSid + "1101", userSid + "1102", userSid + "1103", userSid + "1104" };
-            setValues(profileListKey + @"\" + profiles[0], "ProfileImagePath", @"%systemroot%\system32\config\systemprofile");
-            setValues(profileListKey + @"\" + profiles[1], "ProfileImagePath", @"C:\Users\admmeier");
-            setValues(profileListKey + @"\" + profiles[2], "ProfileImagePath", @"C:\Users\mmuster");
-            setValues(profileListKey + @"\" + profiles[3], "ProfileImagePath", @"C:\Users\hhuber", "NextLogonCacheable", 1);
-            setValues(profileListKey + @"\" + profiles[4], "ProfileImagePath", @"C:\Users\lokal01");
+            LocalRegistryTests.setValues(profileListKey + @"\" + profiles[0], "ProfileImagePath", @"%systemroot%\system32\config\systemprofile");
+            LocalRegistryTests.setValues(profileListKey + @"\" + profiles[1], "ProfileImagePath", @"C:\Users\admmeier");
+            LocalRegistryTests.setValues(profileListKey + @"\" + profiles[2], "ProfileImagePath", @"C:\Users\mmuster");
+            LocalRegistryTests.setValues(profileListKey + @"\" + profiles[3], "ProfileImagePath", @"C:\Users\hhuber", "NextLogonCacheable", 1);
+            LocalRegistryTests.setValues(profileListKey + @"\" + profiles[4], "ProfileImagePath", @"C:\Users\lokal01");
             try
             {
                 Dictionary<object, object> types = RegistryService.getLoggedOnUsersFromComputer("PC0001C01")
@@ -94,7 +81,7 @@ namespace CatChecker.ServicesLibrary.Tests
         [Fact]
         public void getSCCMScheduledItemsListJoinsMessagesHistoryAndPackages()
         {
-            setValues(historyKey + @"\{8E2C1F4A-6A43-4B5B-9F0E-1D2C3B4A5F60}", "_RunStartTime", "2020-12-01 10:00:00",
+            LocalRegistryTests.setValues(historyKey + @"\{8E2C1F4A-6A43-4B5B-9F0E-1D2C3B4A5F60}", "_RunStartTime", "2020-12-01 10:00:00",
                 "SuccessOrFailureCode", "0", "SuccessOrFailureReason", "", "_State", "Success");
             try
             {

@@ -213,12 +213,12 @@ namespace System.Management
         {
             get
             {
-                IEnumerable<XElement> classInstances = m_instance.Parent == null ? new[] { m_instance } : m_instance.Parent.Elements(m_instance.Name);
-                if ((m_selected != null && !m_selected.Contains(propertyName, StringComparer.OrdinalIgnoreCase))
-                    || !classInstances.Any(e => value(e, propertyName) != null))
-                    throw new ManagementException("Not found");
                 lock (ManagementScope.s_namespaces)
                 {
+                    IEnumerable<XElement> classInstances = m_instance.Parent == null ? new[] { m_instance } : m_instance.Parent.Elements(m_instance.Name);
+                    if ((m_selected != null && !m_selected.Contains(propertyName, StringComparer.OrdinalIgnoreCase))
+                        || !classInstances.Any(e => value(e, propertyName) != null))
+                        throw new ManagementException("Not found");
                     return value(m_instance, propertyName);
                 }
             }
