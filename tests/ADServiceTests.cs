@@ -56,7 +56,7 @@ namespace CatChecker.ServicesLibrary.Tests
         [Fact]
         public void noDirectoryGivesAnEmptyResultAndTheError()
         {
-            AppDomain.CurrentDomain.SetData("System.DirectoryServices.DefaultLdapPort", 1);
+            AppDomain.CurrentDomain.SetData("System.DirectoryServices.DefaultLdapPort", "1");
             try
             {
                 ADService ad = new ADService();

@@ -1,26 +1,29 @@
 using System;
 using System.Diagnostics;
+using System.IO;
 using System.Security.Principal;
 using CatChecker.Library;
 using Xunit;
 
 namespace CatChecker.ServicesLibrary.Tests
 {
-    /// <summary>a throwaway local account with a known password (the tests run as root)</summary>
+    /// <summary>two throwaway local accounts with known passwords (the tests run as root)</summary>
     public sealed class LocalAccount : IDisposable
     {
-        public const string user = "catchk01", password = "Kennwort-01";
+        public const string user = "catchk01", password = "Kennwort-01", otherUser = "catchk02", otherPassword = "Kennwort-02";
 
         public LocalAccount()
         {
             Dispose();
             run("useradd", "-M -s /usr/sbin/nologin " + user, null);
-            run("chpasswd", "", user + ":" + password);
+            run("useradd", "-M -s /usr/sbin/nologin " + otherUser, null);
+            run("chpasswd", "", user + ":" + password + "\n" + otherUser + ":" + otherPassword);
         }
 
         public void Dispose()
         {
             run("userdel", user, null);
+            run("userdel", otherUser, null);
         }
 
         private static void run(string command, string arguments, string input)
@@ -52,6 +55,11 @@ namespace CatChecker.ServicesLibrary.Tests
                 {
                     Assert.Equal(LocalAccount.user, WindowsIdentity.GetCurrent().Name);
                     Assert.Equal("Impersonation-Status:  ok", service.ToString());
+
+                    // the second logon happens while still acting as the first account
+                    string other = LocalAccount.otherUser, otherPass = LocalAccount.otherPassword;
+                    Assert.True(service.impersonateToUser(ref other, ref otherPass));
+                    Assert.Equal(LocalAccount.otherUser, WindowsIdentity.GetCurrent().Name);
                 }
                 finally
                 {
@@ -88,6 +96,17 @@ namespace CatChecker.ServicesLibrary.Tests
             ImpersonationService service = new ImpersonationService();
             Assert.True(service.checkPassword(@"EXAMPLE\" + LocalAccount.user, LocalAccount.password));
             Assert.Equal(m_originalUser, WindowsIdentity.GetCurrent().Name);
+            string other = LocalAccount.otherUser, otherPass = LocalAccount.otherPassword;
+            Assert.True(service.impersonateToUser(ref other, ref otherPass));
+            try
+            {
+                Assert.True(service.checkPassword(LocalAccount.user, LocalAccount.password));
+                Assert.NotEqual(IntPtr.Zero, ImpersonationService.getLoggedInTokenForUser(LocalAccount.user, "EXAMPLE", LocalAccount.password));
+            }
+            finally
+            {
+                service.undoImpersonation();
+            }
             Assert.False(service.checkPassword(LocalAccount.user, "falsch"));
             Assert.Equal(1326, service.lastErrorCode);
         }
@@ -103,9 +122,22 @@ namespace CatChecker.ServicesLibrary.Tests
         [Fact]
         public void netUseWithCredentialsNeedsAServerAndTheRightPassword()
         {
-            Assert.True(NetUseService.NetUseWithCredentials(@"\\localhost\share", LocalAccount.user, "EXAMPLE", LocalAccount.password));
-            Assert.False(NetUseService.NetUseWithCredentials(@"\\localhost\share", LocalAccount.user, "EXAMPLE", "falsch"));
-            Assert.False(NetUseService.NetUseWithCredentials(@"\\nowhere.invalid\share", LocalAccount.user, "EXAMPLE", LocalAccount.password));
+            Assert.True(NetUseService.NetUseWithCredentials(@"\\PC0001C01\c$", LocalAccount.user, "EXAMPLE", LocalAccount.password));
+            TextWriter console = Console.Out;
+            StringWriter output = new StringWriter();
+            Console.SetOut(output);
+            try
+            {
+                Assert.False(NetUseService.NetUseWithCredentials(@"\\PC0001C01\c$", LocalAccount.user, "EXAMPLE", "falsch"));
+                Assert.False(NetUseService.NetUseWithCredentials(@"\\nowhere.invalid\c$", LocalAccount.user, "EXAMPLE", LocalAccount.password));
+            }
+            finally
+            {
+                Console.SetOut(console);
+            }
+            string[] lines = output.ToString().Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
+            Assert.EndsWith("| 1326", lines[0]);
+            Assert.EndsWith("| 53", lines[1]);
             Assert.False(NetUseService.NetUseWithCredentials(@"\", LocalAccount.user, "EXAMPLE", LocalAccount.password));
         }
     }

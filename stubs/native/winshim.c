@@ -1,17 +1,23 @@
 /*
  * Stand-in for the Windows logon and net-use services under Mono on Linux: advapi32 LogonUser,
  * kernel32 CloseHandle and netapi32 NetUseAdd, checked against this machine's local accounts
- * (/etc/shadow). Built by stubs/with-hosts; Mono finds it through CatChecker.ServicesLibrary.dll.config.
+ * (/etc/shadow); NetUseAdd asks the stand-in DNS (stubs/bin/nslookup.exe on PATH) for the server.
+ * Built by stubs/with-hosts; Mono finds it through CatChecker.ServicesLibrary.dll.config.
  */
 #define _GNU_SOURCE
 #include <crypt.h>
 #include <errno.h>
-#include <netdb.h>
+#include <fcntl.h>
 #include <pwd.h>
 #include <shadow.h>
+#include <spawn.h>
 #include <stdint.h>
 #include <stdlib.h>
 #include <string.h>
+#include <sys/wait.h>
+#include <unistd.h>
+
+extern char **environ;
 
 #define ERROR_BAD_NETPATH 53
 #define ERROR_LOGON_FAILURE 1326
@@ -22,15 +28,18 @@ typedef struct {
     uint16_t *ui2_username, *ui2_domainname;
 } USE_INFO_2;
 
-/* the account's uid when the password is right, else 0 */
+/* the account's uid when the password is right, else 0; reads the shadow entry as the real user
+   (root), whichever user the process acts as at the moment, then acts as that user again */
 static uid_t check_account(const char *user, const char *password)
 {
-    struct spwd *sp = user ? getspnam(user) : NULL;
+    uid_t euid = geteuid();
+    struct spwd *sp = user && seteuid(getuid()) == 0 ? getspnam(user) : NULL;
     struct passwd *pw = user ? getpwnam(user) : NULL;
     struct crypt_data *data;
     const char *hash;
     uid_t uid = 0;
 
+    seteuid(euid);
     if (!sp || !pw || !password)
         return 0;
     data = calloc(1, sizeof *data);
@@ -67,6 +76,22 @@ static char *utf8(const uint16_t *s)
     return out;
 }
 
+/* whether the stand-in DNS knows the host: the zone first, then this machine's resolver */
+static int resolves(char *host)
+{
+    char *argv[] = { "nslookup.exe", host, NULL };
+    posix_spawn_file_actions_t actions;
+    pid_t pid;
+    int status = -1;
+
+    posix_spawn_file_actions_init(&actions);
+    posix_spawn_file_actions_addopen(&actions, 1, "/dev/null", O_WRONLY, 0);
+    if (posix_spawnp(&pid, argv[0], &actions, NULL, argv, environ) == 0)
+        waitpid(pid, &status, 0);
+    posix_spawn_file_actions_destroy(&actions);
+    return status == 0;
+}
+
 int LogonUser(const char *user, const char *domain, const char *password, int type, int provider, intptr_t *token)
 {
     uid_t uid = check_account(user, password);
@@ -88,12 +113,10 @@ uint32_t NetUseAdd(char **server, uint32_t level, USE_INFO_2 *info, uint32_t *pa
 {
     char *remote = utf8(info->ui2_remote), *user = utf8(info->ui2_username), *password = utf8(info->ui2_password);
     char *host = remote + strspn(remote, "\\");
-    struct addrinfo *addresses = NULL;
     uint32_t ret = ERROR_BAD_NETPATH;
 
     host[strcspn(host, "\\")] = 0;
-    if (*host && getaddrinfo(host, NULL, NULL, &addresses) == 0) {
-        freeaddrinfo(addresses);
+    if (*host && resolves(host)) {
         ret = check_account(user, password) ? 0 : ERROR_LOGON_FAILURE;
     }
     free(remote);
