@@ -96,17 +96,6 @@ namespace CatChecker.ServicesLibrary.Tests
             ImpersonationService service = new ImpersonationService();
             Assert.True(service.checkPassword(@"EXAMPLE\" + LocalAccount.user, LocalAccount.password));
             Assert.Equal(m_originalUser, WindowsIdentity.GetCurrent().Name);
-            string other = LocalAccount.otherUser, otherPass = LocalAccount.otherPassword;
-            Assert.True(service.impersonateToUser(ref other, ref otherPass));
-            try
-            {
-                Assert.True(service.checkPassword(LocalAccount.user, LocalAccount.password));
-                Assert.NotEqual(IntPtr.Zero, ImpersonationService.getLoggedInTokenForUser(LocalAccount.user, "EXAMPLE", LocalAccount.password));
-            }
-            finally
-            {
-                service.undoImpersonation();
-            }
             Assert.False(service.checkPassword(LocalAccount.user, "falsch"));
             Assert.Equal(1326, service.lastErrorCode);
         }

@@ -33,12 +33,14 @@ typedef struct {
 static uid_t check_account(const char *user, const char *password)
 {
     uid_t euid = geteuid();
-    struct spwd *sp = user && seteuid(getuid()) == 0 ? getspnam(user) : NULL;
+    struct spwd *sp;
     struct passwd *pw = user ? getpwnam(user) : NULL;
     struct crypt_data *data;
     const char *hash;
     uid_t uid = 0;
 
+    seteuid(getuid());
+    sp = user ? getspnam(user) : NULL;
     seteuid(euid);
     if (!sp || !pw || !password)
         return 0;
