@@ -203,8 +203,8 @@ namespace CatChecker.ServicesLibrary
 
                 p.Start();
                 // Output is only read after the process exits. Output large enough to fill the
-                // pipe could block nslookup until the timeout, and a timeout yields an empty
-                // entry.
+                // pipe could block nslookup until the timeout, and a timeout kills it and yields an
+                // empty entry.
                 if (p.WaitForExit(5000) == true)    //wait up to 5 seconds for the process to exit
                 {
                     int positionCounter = 1;
@@ -227,13 +227,19 @@ namespace CatChecker.ServicesLibrary
                     {
                         // Assumes the fixed layout Server, Address, blank line, Name, Address.
                         // Lines 4 and 5 are therefore the answer, and any other layout gives wrong
-                        // fields or a null reference.
+                        // fields or a null reference. A name with several addresses gets
+                        // "Addresses:" on line 5, and its first address is taken.
                         dnsEntry.nameserver = ar_output[1].Replace(" ", "").Replace("Server:", "").Trim();
                         dnsEntry.nameserverIP = ar_output[2].Replace(" ", "").Replace("Address:", "").Trim();
                         dnsEntry.hostName = ar_output[4].Replace(" ", "").Replace("Name:", "").Trim();
-                        dnsEntry.hostIP = ar_output[5].Replace(" ", "").Replace("Address:", "").Trim();
+                        dnsEntry.hostIP = ar_output[5].Replace(" ", "").Replace("Addresses:", "").Replace("Address:", "").Trim();
                     }
                 }
+                else
+                {
+                    p.Kill();
+                }
+                p.Dispose();
             }
             catch (Exception e)
             {

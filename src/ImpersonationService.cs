@@ -159,8 +159,10 @@ namespace CatChecker.ServicesLibrary
         {
             bool m_logonUser = false;
 
-            // Each call overwrites tokenHandle, so the previous handle is no longer reachable from
-            // this instance.
+            // The token of an earlier call is closed before LogonUser stores the new one.
+            if (tokenHandle != IntPtr.Zero)
+                CloseHandle(tokenHandle);
+            tokenHandle = IntPtr.Zero;
             m_logonUser = LogonUser(
                             m_loginItem.user,
                             m_loginItem.domain,
@@ -181,6 +183,7 @@ namespace CatChecker.ServicesLibrary
                 m_originalUser = System.Security.Principal.WindowsIdentity.GetCurrent();
                 WindowsIdentity tempWindowsIdentity = new WindowsIdentity(tokenHandle);
                 m_impersonatedUser = tempWindowsIdentity.Impersonate();
+                tempWindowsIdentity.Dispose();
                 s_lastError = "";
                 i_lastErrorCode = 0;
             }

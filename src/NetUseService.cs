@@ -29,14 +29,14 @@ namespace CatChecker.ServicesLibrary
             USE_LOTS_OF_FORCE = 2
         }
 
-        [DllImport("C:\\windows\\system32\\netapi32.dll", EntryPoint="NetUseAdd")]
+        [DllImport("C:\\windows\\system32\\netapi32.dll", EntryPoint="NetUseAdd", CharSet = CharSet.Unicode)]
         public static extern uint NetUseAdd(
-            ref string UncServerName,
+            string UncServerName,
             uint Level, ref USE_INFO_2 Buf,
             ref uint ParmError
         );
-        [DllImport("C:\\windows\\system32\\netapi32.dll", EntryPoint = "NetUseDel")]
-        public static extern uint NetUseDel(ref string UncServerName, string UseName, NetUseService.ForceCond ForceCond);
+        [DllImport("C:\\windows\\system32\\netapi32.dll", EntryPoint = "NetUseDel", CharSet = CharSet.Unicode)]
+        public static extern uint NetUseDel(string UncServerName, string UseName, NetUseService.ForceCond ForceCond);
         public static Boolean NetUseWithCredentials(
             string strUNCPath, 
             string strUser, 
@@ -65,10 +65,10 @@ namespace CatChecker.ServicesLibrary
                 useinfo.ui2_password = strPass;
                 useinfo.ui2_asg_type = 0;
                 useinfo.ui2_usecount = 1;
-                // No local device is set, so this makes a deviceless connection to the share. Zero
-                // means success. Other values are NET_API or Win32 error codes, and ParmError
-                // points to the bad field.
-                retOut = NetUseAdd(ref strUNCPath, 2, ref useinfo, ref errorDetail);
+                // No local device is set, so this makes a deviceless connection to the share, and
+                // the null server name runs the call on this computer. Zero means success. Other
+                // values are NET_API or Win32 error codes, and ParmError points to the bad field.
+                retOut = NetUseAdd(null, 2, ref useinfo, ref errorDetail);
                 if (retOut == 0)
                 {
                     return true;

@@ -94,10 +94,14 @@ namespace CatChecker.ServicesLibrary
 
                 return pReply.Status;
             }
-            catch (System.Net.Sockets.SocketException sex)
+            catch (Exception sex) when (sex is SocketException || sex is PingException || sex is ArgumentNullException)
             {
                 resolvedAddressValue = "";
                 return IPStatus.DestinationHostUnreachable;
+            }
+            finally
+            {
+                ping.Dispose();
             }
         }//End Method runPing
     }//End Class Ping

@@ -73,6 +73,7 @@ namespace CatChecker.ServicesLibrary
                 {
                     // Swaps in an unconnected socket so the Connected check below reads false and
                     // the next port is tried.
+                    sock.Close();
                     sock = new Socket(remoteEP.AddressFamily,SocketType.Stream,ProtocolType.Tcp);
                 }
 
@@ -84,6 +85,7 @@ namespace CatChecker.ServicesLibrary
                 }
                 else
                 {
+                    sock.Close();
                     remoteEP = new IPEndPoint(ipadd,138);
 
                     try
@@ -93,6 +95,7 @@ namespace CatChecker.ServicesLibrary
                     }
                     catch (SocketException se)
                     {
+                        sock.Close();
                         sock = new Socket(remoteEP.AddressFamily,SocketType.Stream,ProtocolType.Tcp);
                     }
 
@@ -104,6 +107,7 @@ namespace CatChecker.ServicesLibrary
                     }
                     else
                     {
+                        sock.Close();
                         remoteEP = new IPEndPoint(ipadd,139);
 
                         try
@@ -113,6 +117,7 @@ namespace CatChecker.ServicesLibrary
                         }
                         catch (SocketException se)
                         {
+                            sock.Close();
                             sock = new Socket(remoteEP.AddressFamily,SocketType.Stream,ProtocolType.Tcp);
                         }
 
@@ -124,12 +129,13 @@ namespace CatChecker.ServicesLibrary
                         }
                         else
                         {
+                            sock.Close();
                             return false;
                         }
                     }
                 }
 			}
-			catch (NullReferenceException nre)
+			catch (Exception nre) when (nre is NullReferenceException || nre is ArgumentNullException || nre is FormatException)
 			{
 				System.Console.WriteLine(nre.Message);
 				return false;
@@ -138,7 +144,7 @@ namespace CatChecker.ServicesLibrary
 		}
         /// <summary>
         /// Returns false when the name does not resolve or the connect fails. Connect blocks for
-        /// the system TCP timeout, and the socket is never closed.
+        /// the system TCP timeout, and the socket is closed before it returns.
         /// </summary>
         public static bool trySocket(string host, int port)
         {
@@ -173,10 +179,13 @@ namespace CatChecker.ServicesLibrary
                 {
                     // Only SocketException is caught here, and this swap makes Connected return
                     // false.
+                    sock.Close();
                     sock = new Socket(remoteEP.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
                 }
 
-                return sock.Connected;
+                bool connected = sock.Connected;
+                sock.Close();
+                return connected;
             }
 
             return false;

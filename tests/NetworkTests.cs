@@ -19,6 +19,11 @@ namespace CatChecker.ServicesLibrary.Tests
             Assert.True(byAddress.resolveSuccessfull);
             Assert.Equal("pc0002c01.example.local", byAddress.resolvedHost);
 
+            // answered with "Addresses:", the first of them counts
+            DNSLookup multiHomed = new DNSLookup("PC0003C01");
+            Assert.True(multiHomed.resolveSuccessfull);
+            Assert.Equal("127.0.0.3", multiHomed.resolvedIP.ToString());
+
             DNSLookup local = new DNSLookup("localhost");
             Assert.Equal("127.0.0.1", local.resolvedIP.ToString());
             Assert.Null(local.resolvedDNSEntry.nameserver);
@@ -46,6 +51,7 @@ namespace CatChecker.ServicesLibrary.Tests
             Assert.Equal(IPStatus.Success, ping.runPing("127.0.0.1"));
             Assert.Equal("127.0.0.1", ping.resolvedAddress);
             Assert.Equal(IPStatus.DestinationHostUnreachable, ping.runPing("nowhere.invalid"));
+            Assert.Equal(IPStatus.DestinationHostUnreachable, new Ping().runPing());
         }
 
         [Fact]
@@ -55,6 +61,8 @@ namespace CatChecker.ServicesLibrary.Tests
             Assert.True(sc.runSC("127.0.0.1"));
             Assert.Equal(139, sc.reachedPort);
             Assert.False(new SocketConnect("127.0.0.2").runSC());
+            Assert.False(new SocketConnect().runSC());
+            Assert.False(new SocketConnect("PC0001C01").runSC());
         }
 
         [Fact]

@@ -21,6 +21,7 @@ extern char **environ;
 
 #define ERROR_BAD_NETPATH 53
 #define ERROR_LOGON_FAILURE 1326
+#define NERR_InvalidComputer 2351
 
 typedef struct {
     uint16_t *ui2_local, *ui2_remote, *ui2_password;
@@ -111,14 +112,15 @@ int CloseHandle(intptr_t handle)
     return 1;
 }
 
-uint32_t NetUseAdd(char **server, uint32_t level, USE_INFO_2 *info, uint32_t *parm_error)
+/* server (LPWStr) names the computer to run the call on; this stand-in runs it on this one only (NULL) */
+uint32_t NetUseAdd(const uint16_t *server, uint32_t level, USE_INFO_2 *info, uint32_t *parm_error)
 {
     char *remote = utf8(info->ui2_remote), *user = utf8(info->ui2_username), *password = utf8(info->ui2_password);
     char *host = remote + strspn(remote, "\\");
-    uint32_t ret = ERROR_BAD_NETPATH;
+    uint32_t ret = server && *server ? NERR_InvalidComputer : ERROR_BAD_NETPATH;
 
     host[strcspn(host, "\\")] = 0;
-    if (*host && resolves(host)) {
+    if (ret == ERROR_BAD_NETPATH && *host && resolves(host)) {
         ret = check_account(user, password) ? 0 : ERROR_LOGON_FAILURE;
     }
     free(remote);
