@@ -77,6 +77,8 @@ namespace CatChecker.ServicesLibrary
                         s_PCType = subKey.GetValue("PCType").ToString();
                     }
                     else { s_PCType = ""; }
+                    subKey.Close();
+                    hKey.Close();
 
 
                     //ES-Version ermitteln

@@ -159,7 +159,9 @@ namespace CatChecker.ServicesLibrary
                             }//End For Each Dim Memberof
                         }//End For Each Dim Property
                     }//End For Each Dim Search Result in Result Collection
+                    src.Dispose();
                 }//End if result <>  Nothing
+                ds.Dispose();
                 s_queryStatus = "";
                 b_lastQueryOk = true;
             }

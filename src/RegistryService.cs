@@ -22,8 +22,8 @@ namespace CatChecker.ServicesLibrary
 
         /// <summary>
         /// Returns an empty string when nothing needs reporting or when the service is running,
-        /// otherwise a German error text with the last start result. With b_connectRemote false it
-        /// returns at once and never touches WMI.
+        /// otherwise a German error text with the last start result or the WMI connection error.
+        /// With b_connectRemote false it returns at once and never touches WMI.
         /// </summary>
         public static string checkRemoteRegistryService(string s_host, LoginItem m_loginItem, bool b_connectRemote = false)
         {
@@ -47,8 +47,7 @@ namespace CatChecker.ServicesLibrary
                     service.connectLocal = true;
                 }
                 service.connect();
-                // If the WMI connection fails, the result stays empty, so a failed connection
-                // looks the same as success to the caller.
+                // If the WMI connection fails, the result is the connection error.
                 if (service.isConnected)
                 {
                     // Polls up to 50 times with no delay. Each pass that does not see Running asks
@@ -72,6 +71,10 @@ namespace CatChecker.ServicesLibrary
                             }
                         }
                     }
+                }
+                else
+                {
+                    s_retVal = "RemoteRegistry Dienst konnte nicht geprüft werden - " + service.connectionError;
                 }
                 return s_retVal;
             }
@@ -97,8 +100,10 @@ namespace CatChecker.ServicesLibrary
                     // Reads the machine-wide environment from the registry, not the process
                     // environment, so per-user variables and values set in this process are not
                     // seen.
-                    RegistryKey groupKey = Registry.LocalMachine.OpenSubKey("SYSTEM\\CurrentControlSet\\Control\\Session Manager\\Environment\\", false);
-                    s_retVal = groupKey.GetValue(s_name).ToString();
+                    using (RegistryKey groupKey = Registry.LocalMachine.OpenSubKey("SYSTEM\\CurrentControlSet\\Control\\Session Manager\\Environment\\", false))
+                    {
+                        s_retVal = groupKey.GetValue(s_name).ToString();
+                    }
                 }
             }
             catch (Exception ex)
@@ -116,9 +121,8 @@ namespace CatChecker.ServicesLibrary
         {
             string retVal = strValue;
             System.Text.RegularExpressions.MatchCollection mcMatch = null;
-            // The lazy match pairs percent signs left to right, so "50% and 60%" treats " and 60"
-            // as a variable name.
-            System.Text.RegularExpressions.Regex r = new System.Text.RegularExpressions.Regex("%(.*?)%");
+            // A name holds no blanks or percent signs, so "50% and 60%" is left as it is.
+            System.Text.RegularExpressions.Regex r = new System.Text.RegularExpressions.Regex("%([^%\\s]+)%");
             mcMatch = r.Matches(strValue);
             foreach (System.Text.RegularExpressions.Match rmp in mcMatch)
             {
@@ -145,14 +149,14 @@ namespace CatChecker.ServicesLibrary
                 ///Check the key if exists and create if not
                 if (AccessCatKey == null)
                 {
-                    Microsoft.Win32.Registry.CurrentUser.CreateSubKey(RegistryService.registryBase);
+                    Microsoft.Win32.Registry.CurrentUser.CreateSubKey(RegistryService.registryBase).Close();
                     AccessCatKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(RegistryService.registryBase);
                 }
                 RegistryKey ContextKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(RegistryService.registryCatCheckerBase, true);
                 ///Check the key if exists and create if not
                 if (ContextKey == null)
                 {
-                    Microsoft.Win32.Registry.CurrentUser.CreateSubKey(RegistryService.registryCatCheckerBase);
+                    Microsoft.Win32.Registry.CurrentUser.CreateSubKey(RegistryService.registryCatCheckerBase).Close();
                     ContextKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(RegistryService.registryCatCheckerBase, true);
                 }
                 if (ContextKey != null)
@@ -172,7 +176,9 @@ namespace CatChecker.ServicesLibrary
                             retVal.Add(s_host);
                         }
                     }
+                    ContextKey.Close();
                 }
+                AccessCatKey.Close();
 
                 return retVal;
             }
@@ -196,20 +202,22 @@ namespace CatChecker.ServicesLibrary
                 ///Check the key if exists and create if not
                 if (AccessCatKey == null)
                 {
-                    Microsoft.Win32.Registry.CurrentUser.CreateSubKey(RegistryService.registryBase);
+                    Microsoft.Win32.Registry.CurrentUser.CreateSubKey(RegistryService.registryBase).Close();
                     AccessCatKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(RegistryService.registryBase);
                 }
                 RegistryKey ContextKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(RegistryService.registryCatCheckerBase, true);
                 ///Check the key if exists and create if not
                 if (ContextKey == null)
                 {
-                    Microsoft.Win32.Registry.CurrentUser.CreateSubKey(RegistryService.registryCatCheckerBase);
+                    Microsoft.Win32.Registry.CurrentUser.CreateSubKey(RegistryService.registryCatCheckerBase).Close();
                     ContextKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(RegistryService.registryCatCheckerBase, true);
                 }
                 if (ContextKey != null)
                 {
                     string s_Hosts = Functions.implodeArray(list, ";");
                     ContextKey.SetValue("lastHosts", s_Hosts);
+                    ContextKey.Close();
+                    AccessCatKey.Close();
                     return true;
                 }
                 return false;
@@ -247,11 +255,10 @@ namespace CatChecker.ServicesLibrary
                 foreach (string userKeyname in HKUsers.GetSubKeyNames())
                 {
                     RegistryKey userKey = HKUsers.OpenSubKey(userKeyname, false);
-                    if (userKey != null)
+                    // A profile key without ProfileImagePath, such as a leftover one, is skipped.
+                    if (userKey != null && userKey.GetValue("ProfileImagePath") != null)
                     {
                         Hashtable userHashtable = new Hashtable();
-                        // Throws if a profile key has no ProfileImagePath. One bad key stops the
-                        // whole listing.
                         string s_ImagePath = userKey.GetValue("ProfileImagePath").ToString();
 
                         string[] allImagePathSplitted = s_ImagePath.Split(new string[] { "\\" }, StringSplitOptions.None);
@@ -323,9 +330,12 @@ namespace CatChecker.ServicesLibrary
 
                         userHashtable.Add("profileType", s_profileType);
                         list.Add(userHashtable);
+                        userKey.Close();
                     }
                 }
+                HKUsers.Close();
             }
+            profilesKey.Close();
             return list;
         }
     }

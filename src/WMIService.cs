@@ -313,7 +313,7 @@ namespace CatChecker.ServicesLibrary
         /// <summary>
         /// sKey is inserted into the query unescaped and must be a single property name of the
         /// chosen class. If several instances match, the value from the last one is returned. With
-        /// no match the result is "".
+        /// no match or no connection the result is "".
         /// </summary>
         public string getConfigurationValue(string sKey, objectClass oClass)
         {
@@ -322,6 +322,7 @@ namespace CatChecker.ServicesLibrary
             string sResult = "";
 
             if (!isConnected) connect();
+            if (!isConnected) return sResult;
 
             try
             {
@@ -853,7 +854,16 @@ namespace CatChecker.ServicesLibrary
 
             foreach (ManagementObject objItems in objWMIobject.Get())
             {
-                Hashtable item = _decodeSCCMScheduledItem(objItems);
+                // A message that cannot be decoded or whose history cannot be read is skipped.
+                Hashtable item = null;
+                try
+                {
+                    item = _decodeSCCMScheduledItem(objItems);
+                }
+                catch (Exception ex)
+                {
+                    logger.error(ex.ToString());
+                }
                 if (item != null)
                 {
                     // Items without an AdvertisementID, or with an empty one, are dropped from the
@@ -968,8 +978,11 @@ namespace CatChecker.ServicesLibrary
                         failureCode = HKLMMachineB.GetValue("SuccessOrFailureCode").ToString();
                         failureReason = HKLMMachineB.GetValue("SuccessOrFailureReason").ToString();
                         success = HKLMMachineB.GetValue("_State").ToString();
+                        HKLMMachineB.Close();
                     }
+                    HKLMMachineA.Close();
                 }
+                HKLMMachine.Close();
 
                 ret.Add("AdvertisementID", sAdvertisementID);
                 ret.Add("PackageID", sPackageID);

@@ -16,6 +16,7 @@ namespace CatChecker.ServicesLibrary.Tests
     {
         private const string profileListKey = @"SOFTWARE\Microsoft\Windows NT\CurrentVersion\ProfileList";
         private const string historyKey = @"SOFTWARE\Microsoft\SMS\Mobile Client\Software Distribution\Execution History\System\EXA00010";
+        private const string otherHistoryKey = @"SOFTWARE\Microsoft\SMS\Mobile Client\Software Distribution\Execution History\System\EXA00011";
         private const string userSid = "S-1-5-21-1004336348-1177238915-682003330-";
 
         public RemoteRegistryTests()
@@ -50,12 +51,13 @@ namespace CatChecker.ServicesLibrary.Tests
         [Fact]
         public void getLoggedOnUsersFromComputerClassifiesTheProfiles()
         {
-            string[] profiles = { "S-1-5-18", userSid + "1101", userSid + "1102", userSid + "1103", userSid + "1104" };
+            string[] profiles = { "S-1-5-18", userSid + "1101", userSid + "1102", userSid + "1103", userSid + "1104", userSid + "1105" };
             LocalRegistryTests.setValues(profileListKey + @"\" + profiles[0], "ProfileImagePath", @"%systemroot%\system32\config\systemprofile");
             LocalRegistryTests.setValues(profileListKey + @"\" + profiles[1], "ProfileImagePath", @"C:\Users\admmeier");
             LocalRegistryTests.setValues(profileListKey + @"\" + profiles[2], "ProfileImagePath", @"C:\Users\mmuster");
             LocalRegistryTests.setValues(profileListKey + @"\" + profiles[3], "ProfileImagePath", @"C:\Users\hhuber", "NextLogonCacheable", 1);
             LocalRegistryTests.setValues(profileListKey + @"\" + profiles[4], "ProfileImagePath", @"C:\Users\lokal01");
+            LocalRegistryTests.setValues(profileListKey + @"\" + profiles[5], "State", 0);
             try
             {
                 Dictionary<object, object> types = RegistryService.getLoggedOnUsersFromComputer("PC0001C01")
@@ -94,10 +96,15 @@ namespace CatChecker.ServicesLibrary.Tests
                 Assert.Equal("EXA20002", items[1]["AdvertisementID"]);
                 Assert.Equal("--nicht bekannt--", items[1]["PackageName"]);
                 Assert.Equal("", items[1]["StartTime"]);
+
+                // a run without its state: that message is skipped, the others stay
+                LocalRegistryTests.setValues(otherHistoryKey + @"\{0B1C2D3E-4F50-6172-8394-A5B6C7D8E9F0}", "_RunStartTime", "2020-12-02 10:00:00");
+                Assert.Equal("EXA00010", Assert.Single(new WMIService("PC0001C01").getSCCMScheduledItemsList())["PackageID"]);
             }
             finally
             {
                 Registry.LocalMachine.DeleteSubKeyTree(historyKey);
+                Registry.LocalMachine.DeleteSubKeyTree(otherHistoryKey, false);
             }
         }
     }

@@ -36,6 +36,7 @@ namespace CatChecker.ServicesLibrary.Tests
         {
             WMIService wmi = new WMIService("PC0001C01");
             Assert.Equal("OptiPlex 7090", wmi.getConfigurationValue("Model", WMIService.objectClass.ComputerSystem));
+            Assert.Equal("", new WMIService("PC0002C01").getConfigurationValue("Model", WMIService.objectClass.ComputerSystem));
             Assert.Equal("Desktop", wmi.getComputerSystemType());
             DateTime installed = new DateTime(2020, 1, 15, 8, 30, 0, DateTimeKind.Utc).ToLocalTime();
             Assert.Equal(installed.ToString(), wmi.getComputerInstallDate());
@@ -137,6 +138,8 @@ namespace CatChecker.ServicesLibrary.Tests
         {
             WMIService wmi = new WMIService("PC0001C01");
             Assert.Equal("", RegistryService.checkRemoteRegistryService("PC0001C01", new LoginItem()));
+            Assert.Equal("RemoteRegistry Dienst konnte nicht geprüft werden - RPC Port 135 ist nicht auf PC0002C01 verfügbar",
+                RegistryService.checkRemoteRegistryService("PC0002C01", new LoginItem(), true));
             Assert.Equal(WMIService.serviceState.Stopped, wmi.getServiceState("RemoteRegistry"));
             try
             {
