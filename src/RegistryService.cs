@@ -330,6 +330,9 @@ namespace CatChecker.ServicesLibrary
 
                         userHashtable.Add("profileType", s_profileType);
                         list.Add(userHashtable);
+                    }
+                    if (userKey != null)
+                    {
                         userKey.Close();
                     }
                 }

@@ -117,10 +117,12 @@ uint32_t NetUseAdd(const uint16_t *server, uint32_t level, USE_INFO_2 *info, uin
 {
     char *remote = utf8(info->ui2_remote), *user = utf8(info->ui2_username), *password = utf8(info->ui2_password);
     char *host = remote + strspn(remote, "\\");
-    uint32_t ret = server && *server ? NERR_InvalidComputer : ERROR_BAD_NETPATH;
+    uint32_t ret = ERROR_BAD_NETPATH;
 
     host[strcspn(host, "\\")] = 0;
-    if (ret == ERROR_BAD_NETPATH && *host && resolves(host)) {
+    if (server && *server) {
+        ret = NERR_InvalidComputer;
+    } else if (*host && resolves(host)) {
         ret = check_account(user, password) ? 0 : ERROR_LOGON_FAILURE;
     }
     free(remote);
