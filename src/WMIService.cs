@@ -30,7 +30,7 @@ namespace CatChecker.ServicesLibrary
         private ConnectionOptions m_connectionOptions;
         private ManagementScope m_wmiScope;
         private ManagementBaseObject m_wmiBaseObject;
-        private LoginItem str_loginItem;
+        private LoginItem m_loginItem;
         private bool isConnectedValue = false;
         private string connectionErrorValue = null;
         private string _rootClass = "cimv2";
@@ -63,7 +63,7 @@ namespace CatChecker.ServicesLibrary
         /// </summary>
         public LoginItem loginItem
         {
-            set { str_loginItem = value; }
+            set { m_loginItem = value; }
         }
 
         /// <summary>
@@ -82,7 +82,7 @@ namespace CatChecker.ServicesLibrary
 
         private bool b_remote = false;
         private bool b_connectLocal = false;
-        private string b_connectHost = "";
+        private string s_connectHost = "";
 
         #endregion private
 
@@ -226,11 +226,11 @@ namespace CatChecker.ServicesLibrary
         {
             get
             {
-                return b_connectHost;
+                return s_connectHost;
             }
             set
             {
-                b_connectHost = value;
+                s_connectHost = value;
             }
         }
 
@@ -258,11 +258,11 @@ namespace CatChecker.ServicesLibrary
                 else
                 {
                     // UserName & Password vorhanden?
-                    if (!String.IsNullOrEmpty(str_loginItem.user) &
-                        !String.IsNullOrEmpty(str_loginItem.pass))
+                    if (!String.IsNullOrEmpty(m_loginItem.user) &
+                        !String.IsNullOrEmpty(m_loginItem.pass))
                     {
-                        m_connectionOptions.Username = str_loginItem.domain + "\\" + str_loginItem.user;
-                        m_connectionOptions.Password = str_loginItem.pass;
+                        m_connectionOptions.Username = m_loginItem.domain + "\\" + m_loginItem.user;
+                        m_connectionOptions.Password = m_loginItem.pass;
                     }
                     else
                     {
@@ -942,45 +942,45 @@ namespace CatChecker.ServicesLibrary
 
                 // infos from execution history
                 RegistryKey HKLMMachine = Microsoft.Win32.RegistryKey.OpenRemoteBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, this.connectHost);
-                RegistryKey HKLMMachineA;
+                RegistryKey historyKey;
                 try
                 {
-                    HKLMMachineA = HKLMMachine.OpenSubKey("SOFTWARE\\Microsoft\\SMS\\Mobile Client\\Software Distribution\\Execution History\\System\\" + sPackageID + "\\");
+                    historyKey = HKLMMachine.OpenSubKey("SOFTWARE\\Microsoft\\SMS\\Mobile Client\\Software Distribution\\Execution History\\System\\" + sPackageID + "\\");
                 }
                 catch
                 {
-                    HKLMMachineA = null;
+                    historyKey = null;
                 }
                 // A 32-bit client on 64-bit Windows writes under Wow6432Node, so that path is
                 // tried when the native one is absent.
-                if (HKLMMachineA == null)
+                if (historyKey == null)
                 {
                     try
                     {
-                        HKLMMachineA = HKLMMachine.OpenSubKey("SOFTWARE\\Wow6432Node\\Microsoft\\SMS\\Mobile Client\\Software Distribution\\Execution History\\System\\" + sPackageID + "\\");
+                        historyKey = HKLMMachine.OpenSubKey("SOFTWARE\\Wow6432Node\\Microsoft\\SMS\\Mobile Client\\Software Distribution\\Execution History\\System\\" + sPackageID + "\\");
                     }
                     catch
                     {
-                        HKLMMachineA = null;
+                        historyKey = null;
                     }
                 }
                 // Startzeit der letzen Installation
-                if (HKLMMachineA != null)
+                if (historyKey != null)
                 {
                     // History is read only when there is exactly one run subkey. With none or
                     // several, the four history fields stay empty strings.
-                    if (HKLMMachineA.SubKeyCount == 1)
+                    if (historyKey.SubKeyCount == 1)
                     {
-                        RegistryKey HKLMMachineB = HKLMMachineA.OpenSubKey(HKLMMachineA.GetSubKeyNames().GetValue(0).ToString());
+                        RegistryKey runKey = historyKey.OpenSubKey(historyKey.GetSubKeyNames().GetValue(0).ToString());
                         // Format "u" is the universal sortable pattern, for example 2010-05-04
                         // 13:22:10Z, so the values sort correctly as text.
-                        startTime = DateTime.Parse(HKLMMachineB.GetValue("_RunStartTime").ToString()).ToString("u");
-                        failureCode = HKLMMachineB.GetValue("SuccessOrFailureCode").ToString();
-                        failureReason = HKLMMachineB.GetValue("SuccessOrFailureReason").ToString();
-                        success = HKLMMachineB.GetValue("_State").ToString();
-                        HKLMMachineB.Close();
+                        startTime = DateTime.Parse(runKey.GetValue("_RunStartTime").ToString()).ToString("u");
+                        failureCode = runKey.GetValue("SuccessOrFailureCode").ToString();
+                        failureReason = runKey.GetValue("SuccessOrFailureReason").ToString();
+                        success = runKey.GetValue("_State").ToString();
+                        runKey.Close();
                     }
-                    HKLMMachineA.Close();
+                    historyKey.Close();
                 }
                 HKLMMachine.Close();
 
@@ -1315,12 +1315,12 @@ namespace CatChecker.ServicesLibrary
                     objWMIobject = null;
                 }
 
-                foreach (ManagementObject objSoftware in objWMIobject.Get())
+                foreach (ManagementObject objEvent in objWMIobject.Get())
                 {
                     Hashtable dataSet = new Hashtable();
                     try
                     {
-                        dataSet.Add("RecordNumber", objSoftware["RecordNumber"].ToString());
+                        dataSet.Add("RecordNumber", objEvent["RecordNumber"].ToString());
                     }
                     catch
                     {
@@ -1328,7 +1328,7 @@ namespace CatChecker.ServicesLibrary
                     }
                     try
                     {
-                        dataSet.Add("EventType", objSoftware["EventType"].ToString());
+                        dataSet.Add("EventType", objEvent["EventType"].ToString());
                     }
                     catch
                     {
@@ -1336,7 +1336,7 @@ namespace CatChecker.ServicesLibrary
                     }
                     try
                     {
-                        dataSet.Add("EventCode", objSoftware["EventCode"].ToString());
+                        dataSet.Add("EventCode", objEvent["EventCode"].ToString());
                     }
                     catch
                     {
@@ -1344,7 +1344,7 @@ namespace CatChecker.ServicesLibrary
                     }
                     try
                     {
-                        dataSet.Add("EventIdentifier", objSoftware["EventIdentifier"].ToString());
+                        dataSet.Add("EventIdentifier", objEvent["EventIdentifier"].ToString());
                     }
                     catch
                     {
@@ -1352,7 +1352,7 @@ namespace CatChecker.ServicesLibrary
                     }
                     try
                     {
-                        dataSet.Add("SourceName", objSoftware["SourceName"].ToString());
+                        dataSet.Add("SourceName", objEvent["SourceName"].ToString());
                     }
                     catch
                     {
@@ -1360,7 +1360,7 @@ namespace CatChecker.ServicesLibrary
                     }
                     try
                     {
-                        dataSet.Add("Type", objSoftware["Type"].ToString());
+                        dataSet.Add("Type", objEvent["Type"].ToString());
                     }
                     catch
                     {
@@ -1368,7 +1368,7 @@ namespace CatChecker.ServicesLibrary
                     }
                     try
                     {
-                        dataSet.Add("Message", objSoftware["Message"].ToString());
+                        dataSet.Add("Message", objEvent["Message"].ToString());
                     }
                     catch
                     {
@@ -1376,7 +1376,7 @@ namespace CatChecker.ServicesLibrary
                     }
                     try
                     {
-                        dataSet.Add("CategoryString", objSoftware["CategoryString"].ToString());
+                        dataSet.Add("CategoryString", objEvent["CategoryString"].ToString());
                     }
                     catch
                     {
@@ -1386,7 +1386,7 @@ namespace CatChecker.ServicesLibrary
                     {
                         // TimeGenerated stays in the raw WMI datetime format and is not converted
                         // here.
-                        dataSet.Add("TimeGenerated", objSoftware["TimeGenerated"].ToString());
+                        dataSet.Add("TimeGenerated", objEvent["TimeGenerated"].ToString());
                     }
                     catch
                     {
@@ -1422,12 +1422,12 @@ namespace CatChecker.ServicesLibrary
                     MessageBox.Show(ex.Message, "Fehler", MessageBoxButtons.OK, MessageBoxIcon.Hand);
                     objWMIobject = null;
                 }
-                foreach (ManagementObject objService in objWMIobject.Get())
+                foreach (ManagementObject objVariable in objWMIobject.Get())
                 {
                     Hashtable dataSet = new Hashtable();
                     try
                     {
-                        dataSet.Add("Caption", objService["Caption"]);
+                        dataSet.Add("Caption", objVariable["Caption"]);
                     }
                     catch
                     {
@@ -1435,7 +1435,7 @@ namespace CatChecker.ServicesLibrary
                     }
                     try
                     {
-                        dataSet.Add("Description", objService["Description"]);
+                        dataSet.Add("Description", objVariable["Description"]);
                     }
                     catch
                     {
@@ -1443,7 +1443,7 @@ namespace CatChecker.ServicesLibrary
                     }
                     try
                     {
-                        dataSet.Add("InstallDate", objService["InstallDate"].ToString());
+                        dataSet.Add("InstallDate", objVariable["InstallDate"].ToString());
                     }
                     catch
                     {
@@ -1451,7 +1451,7 @@ namespace CatChecker.ServicesLibrary
                     }
                     try
                     {
-                        dataSet.Add("Name", objService["Name"]);
+                        dataSet.Add("Name", objVariable["Name"]);
                     }
                     catch
                     {
@@ -1459,7 +1459,7 @@ namespace CatChecker.ServicesLibrary
                     }
                     try
                     {
-                        dataSet.Add("Status", objService["Status"].ToString());
+                        dataSet.Add("Status", objVariable["Status"].ToString());
                     }
                     catch
                     {
@@ -1467,7 +1467,7 @@ namespace CatChecker.ServicesLibrary
                     }
                     try
                     {
-                        dataSet.Add("SystemVariable", objService["SystemVariable"]);
+                        dataSet.Add("SystemVariable", objVariable["SystemVariable"]);
                     }
                     catch
                     {
@@ -1475,7 +1475,7 @@ namespace CatChecker.ServicesLibrary
                     }
                     try
                     {
-                        dataSet.Add("UserName", objService["UserName"]);
+                        dataSet.Add("UserName", objVariable["UserName"]);
                     }
                     catch
                     {
@@ -1483,7 +1483,7 @@ namespace CatChecker.ServicesLibrary
                     }
                     try
                     {
-                        dataSet.Add("VariableValue", objService["VariableValue"]);
+                        dataSet.Add("VariableValue", objVariable["VariableValue"]);
                     }
                     catch
                     {
@@ -1747,12 +1747,12 @@ namespace CatChecker.ServicesLibrary
                     MessageBox.Show(ex.Message, "Fehler", MessageBoxButtons.OK, MessageBoxIcon.Hand);
                     objWMIobject = null;
                 }
-                foreach (ManagementObject objService in objWMIobject.Get())
+                foreach (ManagementObject objDevice in objWMIobject.Get())
                 {
                     Hashtable dataSet = new Hashtable();
                     try
                     {
-                        dataSet.Add("Caption", objService["Caption"]);
+                        dataSet.Add("Caption", objDevice["Caption"]);
                     }
                     catch
                     {
@@ -1760,7 +1760,7 @@ namespace CatChecker.ServicesLibrary
                     }
                     try
                     {
-                        dataSet.Add("Description", objService["Description"]);
+                        dataSet.Add("Description", objDevice["Description"]);
                     }
                     catch
                     {
@@ -1768,7 +1768,7 @@ namespace CatChecker.ServicesLibrary
                     }
                     try
                     {
-                        dataSet.Add("DeviceID", objService["DeviceID"].ToString());
+                        dataSet.Add("DeviceID", objDevice["DeviceID"].ToString());
                     }
                     catch
                     {
@@ -1776,7 +1776,7 @@ namespace CatChecker.ServicesLibrary
                     }
                     try
                     {
-                        dataSet.Add("Manufacturer", objService["Manufacturer"]);
+                        dataSet.Add("Manufacturer", objDevice["Manufacturer"]);
                     }
                     catch
                     {
@@ -1784,7 +1784,7 @@ namespace CatChecker.ServicesLibrary
                     }
                     try
                     {
-                        dataSet.Add("Name", objService["Name"]);
+                        dataSet.Add("Name", objDevice["Name"]);
                     }
                     catch
                     {
@@ -1792,7 +1792,7 @@ namespace CatChecker.ServicesLibrary
                     }
                     try
                     {
-                        dataSet.Add("PNPDeviceID", objService["PNPDeviceID"]);
+                        dataSet.Add("PNPDeviceID", objDevice["PNPDeviceID"]);
                     }
                     catch
                     {
@@ -1800,7 +1800,7 @@ namespace CatChecker.ServicesLibrary
                     }
                     try
                     {
-                        dataSet.Add("Service", objService["Service"]);
+                        dataSet.Add("Service", objDevice["Service"]);
                     }
                     catch
                     {
@@ -1808,7 +1808,7 @@ namespace CatChecker.ServicesLibrary
                     }
                     try
                     {
-                        dataSet.Add("Status", objService["Status"].ToString());
+                        dataSet.Add("Status", objDevice["Status"].ToString());
                     }
                     catch
                     {
@@ -1816,7 +1816,7 @@ namespace CatChecker.ServicesLibrary
                     }
                     try
                     {
-                        dataSet.Add("ConfigManagerUserConfig", objService["ConfigManagerUserConfig"].ToString());
+                        dataSet.Add("ConfigManagerUserConfig", objDevice["ConfigManagerUserConfig"].ToString());
                     }
                     catch
                     {
@@ -1824,7 +1824,7 @@ namespace CatChecker.ServicesLibrary
                     }
                     try
                     {
-                        dataSet.Add("ConfigManagerErrorCode", objService["ConfigManagerErrorCode"]);
+                        dataSet.Add("ConfigManagerErrorCode", objDevice["ConfigManagerErrorCode"]);
                     }
                     catch
                     {
@@ -1860,21 +1860,21 @@ namespace CatChecker.ServicesLibrary
                     MessageBox.Show(ex.Message, "Fehler", MessageBoxButtons.OK, MessageBoxIcon.Hand);
                     objWMIobject = null;
                 }
-                foreach (ManagementObject objService in objWMIobject.Get())
+                foreach (ManagementObject objAdapter in objWMIobject.Get())
                 {
                     Hashtable dataSet = new Hashtable();
                     try
                     {
                         int i = 1;
-                        if (objService["IPAddress"] == null)
+                        if (objAdapter["IPAddress"] == null)
                         {
-                            dataSet.Add("IP Addresse " + i, objService["IPAddress"]);
+                            dataSet.Add("IP Addresse " + i, objAdapter["IPAddress"]);
                             i++;
                         }
                         else
                         {
                             String[] IPAddress = null;
-                            IPAddress = (String[])objService["IPAddress"];
+                            IPAddress = (String[])objAdapter["IPAddress"];
                             foreach (String s in IPAddress)
                             {
                                 dataSet.Add("IP Adresse " + i, s);
