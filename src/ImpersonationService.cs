@@ -139,31 +139,31 @@ namespace CatChecker.ServicesLibrary
         /// </summary>
         public static IntPtr getLoggedInTokenForUser(string user, string domain, string pass)
         {
-            IntPtr retps = new IntPtr();
-            bool m_logonUser = false;
+            IntPtr token = new IntPtr();
+            bool b_logonUser = false;
             
             //first try to logon with user
-            m_logonUser = LogonUser(
+            b_logonUser = LogonUser(
                             user,
                             domain,
                             pass,
                             LOGON32_LOGON_INTERACTIVE,
                             LOGON32_PROVIDER_DEFAULT,
-                            ref retps
+                            ref token
                             );
             
-            return retps;
+            return token;
         }
 
         public bool impersonateToLoginItem()
         {
-            bool m_logonUser = false;
+            bool b_logonUser = false;
 
             // The token of an earlier call is closed before LogonUser stores the new one.
             if (tokenHandle != IntPtr.Zero)
                 CloseHandle(tokenHandle);
             tokenHandle = IntPtr.Zero;
-            m_logonUser = LogonUser(
+            b_logonUser = LogonUser(
                             m_loginItem.user,
                             m_loginItem.domain,
                             m_loginItem.pass,
@@ -171,7 +171,7 @@ namespace CatChecker.ServicesLibrary
                             LOGON32_PROVIDER_DEFAULT,
                             ref tokenHandle
                             );
-            if (m_logonUser)
+            if (b_logonUser)
             {
                 //undo impersonation (throw impersonated context away)
                 if (m_impersonatedUser != null)
@@ -195,7 +195,7 @@ namespace CatChecker.ServicesLibrary
                 s_lastError = new Win32Exception((int)i_lastErrorCode).Message;
             }
 
-            return m_logonUser;
+            return b_logonUser;
         }//end public method impersonateToLoginItem
 
         public bool checkPassword(string s_user, string s_password)

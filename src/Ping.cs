@@ -94,7 +94,7 @@ namespace CatChecker.ServicesLibrary
 
                 return pReply.Status;
             }
-            catch (Exception sex) when (sex is SocketException || sex is PingException || sex is ArgumentNullException)
+            catch (Exception ex) when (ex is SocketException || ex is PingException || ex is ArgumentNullException)
             {
                 resolvedAddressValue = "";
                 return IPStatus.DestinationHostUnreachable;

@@ -124,14 +124,14 @@ namespace CatChecker.ServicesLibrary
             // A name holds no blanks or percent signs, so "50% and 60%" is left as it is.
             System.Text.RegularExpressions.Regex r = new System.Text.RegularExpressions.Regex("%([^%\\s]+)%");
             mcMatch = r.Matches(strValue);
-            foreach (System.Text.RegularExpressions.Match rmp in mcMatch)
+            foreach (System.Text.RegularExpressions.Match match in mcMatch)
             {
-                string sname = rmp.Value;
+                string sname = match.Value;
                 sname = sname.Replace("%", "");
                 string envvar = RegistryService.getLocalEnvironmentVariable(sname.ToUpper());
                 // Replace swaps every copy of the token, so a variable that appears twice is
                 // resolved once and later matches find nothing left to replace.
-                retVal = retVal.Replace(rmp.Value, envvar);
+                retVal = retVal.Replace(match.Value, envvar);
             }
             return retVal;
         }
@@ -237,11 +237,11 @@ namespace CatChecker.ServicesLibrary
         public static List<Hashtable> getLoggedOnUsersFromComputer(string host)
         {
             List<Hashtable> list = new List<Hashtable>();
-            RegistryKey profilesKey = RegistryKey.OpenRemoteBaseKey(RegistryHive.LocalMachine, host);
-            RegistryKey HKUsers = null;
+            RegistryKey remoteBaseKey = RegistryKey.OpenRemoteBaseKey(RegistryHive.LocalMachine, host);
+            RegistryKey profileListKey = null;
             try
             {
-                HKUsers = profilesKey.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion\ProfileList\", false);
+                profileListKey = remoteBaseKey.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion\ProfileList\", false);
 
             }
             catch (Exception ex)
@@ -250,11 +250,11 @@ namespace CatChecker.ServicesLibrary
 
             }
             ADService adService = new ADService();
-            if (HKUsers != null)
+            if (profileListKey != null)
             {
-                foreach (string userKeyname in HKUsers.GetSubKeyNames())
+                foreach (string userKeyname in profileListKey.GetSubKeyNames())
                 {
-                    RegistryKey userKey = HKUsers.OpenSubKey(userKeyname, false);
+                    RegistryKey userKey = profileListKey.OpenSubKey(userKeyname, false);
                     // A profile key without ProfileImagePath, such as a leftover one, is skipped.
                     if (userKey != null && userKey.GetValue("ProfileImagePath") != null)
                     {
@@ -336,9 +336,9 @@ namespace CatChecker.ServicesLibrary
                         userKey.Close();
                     }
                 }
-                HKUsers.Close();
+                profileListKey.Close();
             }
-            profilesKey.Close();
+            remoteBaseKey.Close();
             return list;
         }
     }

@@ -135,9 +135,9 @@ namespace CatChecker.ServicesLibrary
                     }
                 }
 			}
-			catch (Exception nre) when (nre is NullReferenceException || nre is ArgumentNullException || nre is FormatException)
+			catch (Exception ex) when (ex is NullReferenceException || ex is ArgumentNullException || ex is FormatException)
 			{
-				System.Console.WriteLine(nre.Message);
+				System.Console.WriteLine(ex.Message);
 				return false;
 			}
 			return true;
