@@ -30,8 +30,7 @@ namespace CatChecker.ServicesLibrary
         {
             // A parameterless DirectoryEntry binds to the default naming context of the current
             // domain.
-            DirectoryEntry de = new DirectoryEntry();
-            searchRoot = de;
+            searchRoot = new DirectoryEntry();
         }//end constructor
 
         public List<string> getGroupsFromComputer(string hostName)

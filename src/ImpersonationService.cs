@@ -140,10 +140,9 @@ namespace CatChecker.ServicesLibrary
         public static IntPtr getLoggedInTokenForUser(string user, string domain, string pass)
         {
             IntPtr token = new IntPtr();
-            bool b_logonUser = false;
             
             //first try to logon with user
-            b_logonUser = LogonUser(
+            LogonUser(
                             user,
                             domain,
                             pass,
@@ -192,7 +191,7 @@ namespace CatChecker.ServicesLibrary
                 // Must be read right after LogonUser, before other calls overwrite the thread's
                 // last error. This relies on SetLastError = true.
                 i_lastErrorCode = Marshal.GetLastWin32Error();
-                s_lastError = new Win32Exception((int)i_lastErrorCode).Message;
+                s_lastError = new Win32Exception(i_lastErrorCode).Message;
             }
 
             return b_logonUser;
@@ -231,7 +230,7 @@ namespace CatChecker.ServicesLibrary
                 else
                 {
                     i_lastErrorCode = Marshal.GetLastWin32Error();
-                    s_lastError = new Win32Exception((int)i_lastErrorCode).Message;
+                    s_lastError = new Win32Exception(i_lastErrorCode).Message;
                     ret = false;
                 }
                 // The token is closed on both paths, and this check never impersonates.

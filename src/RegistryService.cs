@@ -264,7 +264,7 @@ namespace CatChecker.ServicesLibrary
                         string[] allImagePathSplitted = s_ImagePath.Split(new string[] { "\\" }, StringSplitOptions.None);
                         // The last path segment is taken as the account name. A trailing backslash
                         // would yield an empty name.
-                        string s_name = allImagePathSplitted[allImagePathSplitted.Length - 1].ToString();
+                        string s_name = allImagePathSplitted[allImagePathSplitted.Length - 1];
                         string s_profileType = "";
 
                         // A key name longer than 10 characters is treated as a domain or local

@@ -190,7 +190,7 @@ namespace CatChecker.ServicesLibrary
             m_connectionOptions = new ConnectionOptions();
             m_wmiScope = new ManagementScope();
             // set defaults
-            connectHost = SystemInformation.ComputerName.ToString();
+            connectHost = SystemInformation.ComputerName;
             b_remote = false;
         }
 
@@ -1901,7 +1901,6 @@ namespace CatChecker.ServicesLibrary
         {
             ObjectQuery objWMIquery = null;
             ManagementObjectSearcher objWMIobject = null;
-            List<Hashtable> modelData = new List<Hashtable>();
 
             if (!isConnected) connect();
             if (isConnected)
@@ -1960,7 +1959,6 @@ namespace CatChecker.ServicesLibrary
             String sState = "";
             ObjectQuery objWMIquery = null;
             ManagementObjectSearcher objWMIobject = null;
-            List<Hashtable> modelData = new List<Hashtable>();
 
             if (!isConnected) connect();
             if (isConnected)
@@ -2026,7 +2024,6 @@ namespace CatChecker.ServicesLibrary
         {
             ObjectQuery objWMIquery = null;
             ManagementObjectSearcher objWMIobject = null;
-            List<Hashtable> modelData = new List<Hashtable>();
 
             if (!isConnected) connect();
             if (isConnected)
