@@ -53,8 +53,8 @@ namespace CatChecker.ServicesLibrary
         public DNSLookup() { }
 
         /// <summary>
-        /// Names are swapped here: an IP address goes to processLookupHostname for a reverse
-        /// lookup, and a name goes to processLookupIP.
+        /// An IP address goes to processLookupHostname for a reverse lookup, and a name goes to
+        /// processLookupIP.
         /// </summary>
         public DNSLookup(string addressValue)
         {

@@ -57,7 +57,7 @@ namespace CatChecker.ServicesLibrary
         //private Handles
         IntPtr tokenHandle = new IntPtr(0);
         /// <summary>
-        /// Not used in the shown code. Only tokenHandle is closed, in the finalizer.
+        /// Not used. Only tokenHandle is closed, in the finalizer.
         /// </summary>
         IntPtr dupeTokenHandle = new IntPtr(0);
         

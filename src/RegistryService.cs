@@ -295,8 +295,6 @@ namespace CatChecker.ServicesLibrary
                                 if (!stop)
                                 {
                                     s_profileType = "CAT Standard User Profile";
-                                    // The arguments 2, 16 and "*" are passed on as given to
-                                    // Functions.anonymizeString.
                                     userHashtable.Add("name",Functions.anonymizeString(s_name,2,16,"*"));
                                 }
                                 else
